@@ -244,8 +244,8 @@ namespace UnlockChecklist {
     void RebuildRows() {
       // Cached rows are dropped with their objects, so polling never touches destroyed labels.
       rows.Clear();
-      // Destroy is deferred, so childCount below would still count the old rows; those children
-      // are only gone by the next frame.
+      // Destroy is deferred, so DestroyChildren also detaches the old rows; childCount below then
+      // counts only the new ones.
       DestroyChildren(content);
 
       List<UnlockEntry> pending = new List<UnlockEntry>();
@@ -460,6 +460,7 @@ namespace UnlockChecklist {
         // Iterates backwards to index children safely while queuing their destruction.
         Destroy(parent.GetChild(i).gameObject);
       }
+      parent.DetachChildren();
     }
 
     static RectTransform CreateChildRect(string name, Transform parent) {

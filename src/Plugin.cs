@@ -43,6 +43,7 @@ namespace UnlockChecklist
             // The store is loaded before patching so the first rebuild already sees the saved
             // tags.
             ChecklistStore.Load();
+            RoR2Application.onLoad += UnlockIndex.Invalidate;
 
             harmony = new Harmony(Guid);
             // Only LoadoutTagger's patches are applied, and UnpatchSelf later removes exactly
