@@ -94,6 +94,12 @@ namespace UnlockChecklist
                 return;
             }
 
+            // An exact key wins over the keys and titles that merely contain it, as in uc_tag.
+            if (hits.Contains(query))
+            {
+                hits.RemoveAll(key => key != query);
+            }
+
             if (hits.Count > 1)
             {
                 PrintCandidates(query, hits);

@@ -74,6 +74,11 @@ namespace UnlockChecklist.Tests
             }
             Assert.Equal(2, said.Split("5 match(es) for 'Ranger':").Length - 1);
             Assert.True(UnityEngine.GameObject.Find("UnlockChecklistUI"));
+
+            // A tag named exactly is untagged even where another tag's name holds that name.
+            Program.Quit();
+            Start("Mod.Missing", "Mod.Missing.Thing");
+            Assert.Contains("Untagged Mod.Missing.\n", Play("uc_untag Mod.Missing"));
         }
     }
 
